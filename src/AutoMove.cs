@@ -112,7 +112,7 @@ public static class AutoMove
     {
         // Only switching auto-move off needs cleanup. Switching it on starts from whatever idle
         // state is left.
-        if (on || which != EasyKeySwitch.AutoMoveOn) return;
+        if (on || which != EasyKeySwitch.AutoMove) return;
         Disengage();
         _tapping = false;
         _pendingTap = Vector2.zero;

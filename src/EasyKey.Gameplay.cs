@@ -382,6 +382,14 @@ internal static partial class ItemMenu
         SplitDialog.Open(slot.Item, have, count => act(stacks, count));
     }
 
+    /// <summary>Whether the open menu may stay: its slot is still there and holds the item it opened on, and the menu that hosted it, if any, is still
+    /// there and active.</summary>
+    private static bool StillValid()
+    {
+        if (_slot == null || SameTypeStacks.PointerOf(_slot.Item) != _item) return false;
+        return !_hadHost || (_host != null && _host.IsActive);
+    }
+
     private static bool OverPanel()
     {
         // This uses the camera chosen in Open, so screen points map the same way.

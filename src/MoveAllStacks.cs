@@ -69,4 +69,11 @@ internal static partial class MoveAllStacks
                     ? $"MoveAll: {moved} stacks of {stacks.ItemName} moved. The game refused the next one, so the rest stay put. candidates={others.Count} skipped={skipped}"
                     : $"MoveAll: {moved} stacks of {stacks.ItemName} moved. candidates={others.Count} skipped={skipped}");
     }
+
+    /// <summary>
+    /// Whether the game's move took the stack: it left the container it was in, or it holds fewer
+    /// than before. A stack still in the same container with the same count was refused.
+    /// </summary>
+    private static bool Moved(Item item, nint containerBefore, int countBefore)
+        => SameTypeStacks.PointerOf(item.Container) != containerBefore || item.count != countBefore;
 }

@@ -68,7 +68,7 @@ public static class PickupSlots
 
     private static void OnSwitchChanged(EasyKeySwitch changed, bool on)
     {
-        if (changed == EasyKeySwitch.InstantMultiPickupOn)
+        if (changed == EasyKeySwitch.InstantMultiPickup)
         {
             BeginRewrite(on);
         }
@@ -370,6 +370,27 @@ public static class PickupSlots
         if (Plugin.DebugLogging && _pickupsRetired <= LoggedInstances)
         {
             Plugin.Log.LogInfo($"PickupSlots: PickupInteraction order=IGNORE (#{_pickupsRetired}).");
+        }
+    }
+
+    [HarmonyPostfix]
+    [HarmonyPatch(typeof(Interaction), nameof(Interaction._OnPickableTouch))]
+    public static void AfterPickableTouch(Interaction __instance, IInteractionAgent agent, bool touched)
+    {
+        // Only the local agent's touches are kept, so a rewrite can release and re-touch them.
+        if (__instance == null || agent == null || agent.Pointer != _agentPointer)
+            return;
+        var pointer = ((Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase)__instance).Pointer;
+        int at = Touched.FindIndex(i => i != null && ((Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase)i).Pointer == pointer);
+        if (touched && at < 0)
+        {
+            // Destroyed items are dropped as new ones come in.
+            Touched.RemoveAll(i => i == null);
+            Touched.Add(__instance);
+        }
+        else if (!touched && at >= 0)
+        {
+            Touched.RemoveAt(at);
         }
     }
 

@@ -17,7 +17,13 @@ public class Plugin : BasePlugin
     public const string PluginVersion = "1.3.0";
 
     internal static ManualLogSource Log;
-    internal static readonly bool DebugLogging;
+    // True only in Debug builds.
+    internal static readonly bool DebugLogging =
+#if DEBUG
+        true;
+#else
+        false;
+#endif
 
     public override void Load()
     {
@@ -75,12 +81,12 @@ public class Plugin : BasePlugin
         // load screen is dropped.
         if (on)
             return;
-        if (which == EasyKeySwitch.ItemMenuOn)
+        if (which == EasyKeySwitch.ItemMenu)
         {
             ItemMenu.Close();
             return;
         }
-        if (which == EasyKeySwitch.LoadScreenOn)
+        if (which == EasyKeySwitch.LoadScreen)
             LoadScreen.ClearPending();
     }
 

@@ -113,6 +113,21 @@ public sealed partial class SameTypeStacks
         return total;
     }
 
+    /// <summary>
+    /// Whether <paramref name="panel"/> still holds a stack of this item type now, and that stack.
+    /// </summary>
+    internal bool StillHolds(ItemThumbnailPanel panel, out Item item)
+    {
+        item = null;
+        if (panel == null || !Matches(panel))
+        {
+            return false;
+        }
+
+        item = panel.Item;
+        return true;
+    }
+
     private bool Matches(ItemThumbnailPanel panel)
     {
         var item = panel.Item;

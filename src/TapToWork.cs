@@ -168,6 +168,148 @@ internal static partial class TapToWork
         _matchTargetAccepted = result;
     }
 
+    // Records the start of a session after its begin method. The first tap arms the toggle on
+    // the session; a tap on the session that is already armed is the second tap, a stop.
+    internal static void Started(Il2CppObjectBase session)
+    {
+        var interaction = session?.TryCast<InteractionSession>();
+        if (interaction == null)
+        {
+            return;
+        }
+        if (_armed && interaction.Pointer == _sessionPointer)
+        {
+            StopRequested(interaction);
+            return;
+        }
+
+        // A tap on another session starts afresh; its own promotion state is kept.
+        var accepted = _matchTargetAccepted;
+        Clear();
+        _matchTargetAccepted = accepted;
+        _session = interaction;
+        _sessionPointer = interaction.Pointer;
+        _kind = Kind(session);
+        _armed = true;
+        _pressStart = Time.realtimeSinceStartup;
+        // The bridge carries the toggle until the game brings the action up.
+        _bridging = true;
+        _bridgeUntil = Time.time + BridgeSeconds;
+        if (Plugin.DebugLogging)
+        {
+            Plugin.Log.LogInfo($"TapToWork: {_kind} armed on a first tap, interaction instance {InteractionIdentity(interaction)}.");
+        }
+
+        if (EasyKeyConfig.TapToolSwapOn)
+        {
+            EvaluateSwapHold(session);
+        }
+        Promote(interaction);
+    }
+
+    // Marks the armed session's stop, so the release that follows passes through to the game.
+    internal static void StopRequested(Il2CppObjectBase session)
+    {
+        if (!_armed || session == null || session.Pointer != _sessionPointer)
+        {
+            return;
+        }
+        _stopRequested = true;
+        if (Plugin.DebugLogging)
+        {
+            Plugin.Log.LogInfo($"TapToWork: {_kind} stop requested {SincePress()} after the first tap; the release ends it.");
+        }
+    }
+
+    // Keeps the armed session's cancel for a later replay. A replay never stores its own cancel.
+    internal static void CaptureAbortContext(Il2CppObjectBase session, InputAction.CallbackContext ctx)
+    {
+        if (_replayingAbort || !_armed || session == null || session.Pointer != _sessionPointer)
+        {
+            return;
+        }
+        _storedAbortContext = ctx;
+        _hasStoredAbort = true;
+        // The anvil hold holds the action that drives the hammering.
+        if (_anvilHoldActive && _anvilHoldActionPointer == IntPtr.Zero && ctx.action != null)
+        {
+            _anvilHoldActionPointer = ctx.action.Pointer;
+        }
+    }
+
+    // True for the armed session's release while no stop is requested and no replay runs, so
+    // the work goes on with the key released.
+    internal static bool ShouldSwallowCancel(Il2CppObjectBase session)
+    {
+        return _armed && session != null && session.Pointer == _sessionPointer && !_stopRequested && !_replayingAbort;
+    }
+
+    // A cancel that was let through ends the armed session.
+    internal static void Ended(Il2CppObjectBase session)
+    {
+        if (!_armed || session == null || session.Pointer != _sessionPointer)
+        {
+            return;
+        }
+        if (Plugin.DebugLogging)
+        {
+            Plugin.Log.LogInfo($"TapToWork: {_kind} ended by the game's cancel {SincePress()} after the first tap.");
+        }
+        Clear();
+    }
+
+    // Easy Key's own call runs. The game's own completion of a promoted session, or of a
+    // session whose swap hold is pending, is refused; everything else runs as in the game.
+    internal static bool ShouldRunMatchTargetCallback(Il2CppObjectBase session)
+    {
+        if (_inPromotion || session == null)
+        {
+            return true;
+        }
+        if (_armed && session.Pointer == _sessionPointer && _swapPending)
+        {
+            return false;
+        }
+        return _promotedPointer == IntPtr.Zero || session.Pointer != _promotedPointer;
+    }
+
+    // During a swap hold, notes the frame on which the resolved tool lands in hand.
+    internal static void NoteItemEquipped(Il2CppObjectBase session, EquipmentItem item)
+    {
+        if (!_swapPending || _equipLandedFrame >= 0 || _resolvedTool == null || item == null
+            || session == null || session.Pointer != _sessionPointer || item.Pointer != _resolvedTool.Pointer)
+        {
+            return;
+        }
+        _equipLandedFrame = Time.frameCount;
+        if (Plugin.DebugLogging)
+        {
+            Plugin.Log.LogInfo($"TapToWork: {_kind} swap hold, the resolved tool {ItemNameOf(item)} was equipped " +
+                $"{SincePress()} after the tap. The bridge waits up to {SwapStartFrames} frame(s) for the action to start.");
+        }
+    }
+
+    // Arms the anvil hold for the armed anvil session. The held action is taken from the cancel
+    // context once the game hands one over.
+    internal static void EvaluateAnvilHold(Il2CppObjectBase session)
+    {
+        if (!_armed || _kind != "anvil" || session == null || session.Pointer != _sessionPointer)
+        {
+            return;
+        }
+        _anvilHoldActive = true;
+        _anvilHoldActionPointer = _hasStoredAbort && _storedAbortContext.action != null
+            ? _storedAbortContext.action.Pointer
+            : IntPtr.Zero;
+    }
+
+    // True only for the held anvil action while the hold is active.
+    internal static bool ShouldHoldAnvilCut(InputAction action)
+    {
+        return _anvilHoldActive && action != null && _anvilHoldActionPointer != IntPtr.Zero
+            && action.Pointer == _anvilHoldActionPointer;
+    }
+
     // Decides whether to arm a swap hold. Equip point [0] decides when it can be read;
     // otherwise IsEquipped() does.
     private static void EvaluateSwapHold(Il2CppObjectBase session)
@@ -645,7 +787,7 @@ internal static partial class TapToWork
             return;
         }
         // Turning tool swap off only ends a session while its swap hold is still pending.
-        if (which == EasyKeySwitch.TapToolSwapOn)
+        if (which == EasyKeySwitch.TapToolSwap)
         {
             if (_swapPending)
             {
@@ -1361,19 +1503,19 @@ internal static partial class TapToWork
         switch (kind)
         {
             case "harvest":
-                return EasyKeySwitch.TapHarvestOn;
+                return EasyKeySwitch.TapHarvest;
             case "gather":
-                return EasyKeySwitch.TapGatherOn;
+                return EasyKeySwitch.TapGather;
             case "drink":
-                return EasyKeySwitch.TapDrinkOn;
+                return EasyKeySwitch.TapDrink;
             case "fire":
-                return EasyKeySwitch.TapFireOn;
+                return EasyKeySwitch.TapFire;
             case "build":
-                return EasyKeySwitch.TapBuildOn;
+                return EasyKeySwitch.TapBuild;
             case "repair":
-                return EasyKeySwitch.TapRepairOn;
+                return EasyKeySwitch.TapRepair;
             case "anvil":
-                return EasyKeySwitch.AutoWorkshopsOn;
+                return EasyKeySwitch.AutoWorkshops;
             default:
                 return null;
         }

@@ -1,4 +1,5 @@
 using BepInEx.Logging;
+using HarmonyLib;
 using Il2CppInterop.Runtime;
 using UnityEngine;
 
@@ -7,6 +8,28 @@ namespace AskaShared.Game;
 public static class LocalPlayerTool
 {
     private static bool _failureLogged;
+    private static ManualLogSource? _log;
+    private static string? _objectName;
+    private static Vector3 _localPosition;
+    private static System.Type[]? _components;
+
+    /// <summary>
+    /// Hands every character the game spawns to <see cref="AttachOnSpawn"/> with these arguments,
+    /// through a postfix on the game's Character.Spawned.
+    /// </summary>
+    public static void Register(ManualLogSource log, string objectName, Vector3 localPosition, params System.Type[] components)
+    {
+        _log = log;
+        _objectName = objectName;
+        _localPosition = localPosition;
+        _components = components;
+        new Harmony(objectName + ".LocalPlayerTool").Patch(
+            AccessTools.Method(typeof(SSSGame.Character), nameof(SSSGame.Character.Spawned)),
+            postfix: new HarmonyMethod(typeof(LocalPlayerTool), nameof(AfterSpawned)));
+    }
+
+    private static void AfterSpawned(SSSGame.Character __instance)
+        => AttachOnSpawn(__instance, _log!, _objectName!, _localPosition, _components!);
 
     /// <summary>
     /// Set to the most recent character that passed the local-player check, including when its
