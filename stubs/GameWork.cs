@@ -119,6 +119,11 @@ namespace SSSGame
             _successAt = -1;
             if (!success || Running || !_touched) return;
             if (_equippedEquipment != null && Game.Hand != _equippedEquipment) return;
+            StartAction();
+        }
+
+        private void StartAction()
+        {
             SetRunning(true);
             _nextHit = Time.frameCount + WorkInteraction.Pace;
             Game.Say($"{Target.Kind} started at {Target.name}");
@@ -144,6 +149,8 @@ namespace SSSGame
                 EquipmentManager.Local.equipPoints[0]._item = _equippedEquipment;
                 Game.Say($"now holding the {_equippedEquipment.info.name}");
                 Equipped(_equippedEquipment);
+                // The work goes on with the tool in hand unless the player let go of it.
+                if (_touched && !Running) StartAction();
             }
             if (_successAt >= 0 && Time.time >= _successAt)
             {

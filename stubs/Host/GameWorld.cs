@@ -140,6 +140,7 @@ public sealed class GameWorld(string gameDir)
         canvas.AddComponent<EventSystem>();
         _ui = root;
         _menus = Full("Menus", root).gameObject.AddComponent<MenuManager>();
+        Full("InteractWidget", root).gameObject.AddComponent<InteractWidget>();
 
         _containers["chest"] = new ItemContainer { Name = "chest", Slots = 4 };
         _containers["small chest"] = new ItemContainer { Name = "small chest", Slots = 1 };
@@ -256,6 +257,9 @@ public sealed class GameWorld(string gameDir)
     {
         switch (flag)
         {
+            case var water when water.StartsWith("water "):
+                _player.GetPlayerSurvival()._waterVAttr.value = 100f * float.Parse(water[6..], System.Globalization.CultureInfo.InvariantCulture);
+                break;
             case "busy": _inventory.Busy = true; break;
             case "refuse-drops": _inventory.RefuseDrops = true; break;
             case "stall-equip": EquipmentManager.Local.EquipFrames = -1; break;
