@@ -11,11 +11,10 @@ namespace Stubs
     public static class Game
     {
         public const KeyCode DropKey = KeyCode.Q;
-        public const KeyCode RotateKey = KeyCode.R;
-        public const KeyCode QuenchKey = KeyCode.F;
-
-        /// <summary>The game's interact action, on E.</summary>
+        /// <summary>The game's interact action on E, and the anvil's rotate and quench actions.</summary>
         public static readonly InputAction Interact = new("Interact", KeyCode.E);
+        public static readonly InputAction Rotate = new("Rotate", KeyCode.R);
+        public static readonly InputAction Quench = new("Quench", KeyCode.F);
 
         /// <summary>What lies on the ground.</summary>
         public static readonly List<Item> Ground = new();

@@ -600,12 +600,12 @@ namespace SSSGame
         {
             if (_rotationRoutine != null && Time.frameCount >= _turnUntil) _rotationRoutine = null;
             if (PlayerInteractionAgent.Local?.Focus != gameObject) return;
-            if (Input.GetKeyDown(Game.RotateKey) && HasHotIron)
+            if (Input.GetKeyDown(Game.Rotate.Key) && HasHotIron)
             {
                 var axis = allowedRotationAxis == DieRotationAxis.XZ ? DieRotationAxis.X : allowedRotationAxis;
                 RotateBillet(ref axis);
             }
-            if (Input.GetKeyDown(Game.QuenchKey) && IsConsolidated && troughInteraction != null) SendToQuenching(PlayerInteractionAgent.Local);
+            if (Input.GetKeyDown(Game.Quench.Key) && IsConsolidated && troughInteraction != null) SendToQuenching(PlayerInteractionAgent.Local);
         }
     }
 

@@ -277,6 +277,7 @@ public sealed class GameWorld(string gameDir)
             "prompts" => string.Join(" | ", InteractWidget.Instance?.Prompts() ?? Enumerable.Empty<string>()),
             "position" => _player.transform.position.ToString(),
             "hand" => Game.Hand?.info.name ?? "nothing",
+            "actions" => string.Join(", ", new[] { Game.Interact, Game.Rotate, Game.Quench }.Select(a => $"{a}={a.IsPressed()}")),
             "water" => $"{_player.GetPlayerSurvival().GetNormalizedWater():0.00}",
             "selected" => EventSystem.current.currentSelectedGameObject?.name ?? "nothing",
             "menu" => string.Join(" | ", Find("EasyKeyItemMenu").GetComponentsInChildren<TMP_Text>().Select(t => t.text)),
