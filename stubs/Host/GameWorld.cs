@@ -280,7 +280,10 @@ public sealed class GameWorld(string gameDir)
             "actions" => string.Join(", ", new[] { Game.Interact, Game.Rotate, Game.Quench }.Select(a => $"{a}={a.IsPressed()}")),
             "water" => $"{_player.GetPlayerSurvival().GetNormalizedWater():0.00}",
             "selected" => EventSystem.current.currentSelectedGameObject?.name ?? "nothing",
-            "menu" => string.Join(" | ", Find("EasyKeyItemMenu").GetComponentsInChildren<TMP_Text>().Select(t => t.text)),
+            "menu" => World.Objects.FirstOrDefault(o => o.name == "EasyKeyItemMenu" && o.activeInHierarchy) is { } menu
+                ? string.Join(" | ", menu.GetComponentsInChildren<TMP_Text>().Select(t => t.text)) + $" at {((RectTransform)menu.transform.GetChild(0)).ScreenRect()}"
+                : "closed",
+            "selection" => $"{_inventory.SelectedCount} selected",
             "screens" => string.Join(", ", World.Objects.Where(o => o.activeInHierarchy && o.GetComponent<Menu>() is { IsActive: true }).Select(o => o.name)),
             "config" => File.ReadAllText(Path.Combine(BepInEx.Paths.ConfigPath, "ixretro.easykey.cfg")),
             "tools" => string.Join(", ", World.Objects.Where(o => o.name == "EasyKey_Tool").Select(o => $"{o.name} on {o.transform.parent.gameObject.name}")),
