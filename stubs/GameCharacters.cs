@@ -110,9 +110,11 @@ namespace SSSGame
 
         public GameObject Focus => _focus;
 
-        /// <summary>The interaction in the most urgent slot of the focused object; IGNORE is never used.</summary>
-        public Interaction Urgent() => _focus == null ? null
-            : _focus.GetComponents<Interaction>().Where(i => i.isActiveAndEnabled && i.order != InteractionOrder.IGNORE).OrderBy(i => i.order).FirstOrDefault();
+        /// <summary>The interactions of <paramref name="target"/> that a key reaches, most urgent slot first; IGNORE is never used.</summary>
+        public List<Interaction> Usable(GameObject target) => target.GetComponents<Interaction>()
+            .Where(i => i.isActiveAndEnabled && i.order != InteractionOrder.IGNORE).OrderBy(i => i.order).ToList();
+
+        public Interaction Urgent() => _focus == null ? null : Usable(_focus).FirstOrDefault();
 
         public InteractionSession Pooled(string kind, Func<InteractionSession> make)
         {
@@ -122,18 +124,44 @@ namespace SSSGame
             return list[0];
         }
 
+        /// <summary>
+        /// A press runs the most urgent interaction; where a pickup of the focused object waits for
+        /// a hold, the hold runs it and a shorter press runs the most urgent other one on the release.
+        /// </summary>
         private void OnInteract(InputAction.CallbackContext ctx)
         {
-            if (Cursor.visible) return;
+            if (Cursor.visible || _focus == null) return;
             _running = Urgent();
-            _running?.Press(this, ctx);
+            _hold = Usable(_focus).OfType<MultiInteractionProxy>().FirstOrDefault(p => p.UsesHold(this));
+            if (_hold == null) _running?.Press(this, ctx);
+            else _holdFrom = Time.frameCount;
         }
 
-        private void OnRelease(InputAction.CallbackContext ctx) => _running?.Release(this, ctx);
+        private void OnRelease(InputAction.CallbackContext ctx)
+        {
+            if (_hold == null)
+            {
+                _running?.Release(this, ctx);
+                return;
+            }
+            if (_running != _hold) _running?.Press(this, ctx);
+            else Game.Say("the pick-up-everything hold was let go too soon");
+            _hold = null;
+        }
+
+        private MultiInteractionProxy _hold;
+        private int _holdFrom;
+        public const int HoldFrames = 30;
 
         private void Update()
         {
             Game.Interact.Poll();
+            if (_hold != null && Time.frameCount - _holdFrom >= HoldFrames)
+            {
+                _hold.PickUpAll();
+                _hold = null;
+                _running = null;
+            }
             foreach (var i in World.Objects.ToList().SelectMany(o => o.GetComponents<Interaction>()).ToList()) i.GameTick(this);
         }
     }

@@ -30,7 +30,7 @@ namespace SSSGame
         {
             if (touched) _touchedBy.Add(agent.Pointer); else _touchedBy.Remove(agent.Pointer);
             var local = PlayerInteractionAgent.Local;
-            if (touched && local != null && local.Focus == gameObject) InteractWidget.Instance?.Show(local.Urgent());
+            if (touched && local != null && local.Focus == gameObject) InteractWidget.Instance?.Show(gameObject);
         }
 
         public bool IsTouchedByAgent(IInteractionAgent agent) => agent != null && _touchedBy.Contains(agent.Pointer);
@@ -368,18 +368,24 @@ namespace SSSGame
     public class InteractWidget : MonoBehaviour, IInteractionWidgetProvider
     {
         public static InteractWidget Instance;
-        private InteractionSession _shown;
+        private WorkSession _shown;
         public Il2CppSystem.Collections.Generic.Dictionary<IInteractionWidgetUser, Il2CppSystem.Collections.Generic.Dictionary<int, ValueTuple<InteractSlot, InteractSlot>>> _interactions = new();
 
         private void Awake() => Instance = this;
 
-        internal void Show(Interaction interaction)
+        /// <summary>One label per interaction of the focused object that a key reaches, most urgent first.</summary>
+        internal void Show(GameObject focus)
         {
             _interactions.Clear();
-            _shown = interaction?.Session(PlayerInteractionAgent.Local);
-            if (_shown is WorkSession work) work.SetupWidget(this);
-            else if (_shown is PlayerMultiInteractionSession multi) Label(multi, multi.usesHoldInput);
-            else if (interaction is PickupInteraction) Label(PickupInteraction.Prompt, false);
+            _shown = null;
+            if (focus == null) return;
+            foreach (var interaction in PlayerInteractionAgent.Local.Usable(focus))
+            {
+                var session = interaction.Session(PlayerInteractionAgent.Local);
+                if (session is WorkSession work) { _shown = work; work.SetupWidget(this); }
+                else if (session is PlayerMultiInteractionSession multi) Label(multi, multi.usesHoldInput);
+                else if (interaction is PickupInteraction) Label(PickupInteraction.Prompt, false);
+            }
         }
 
         internal void Label(IInteractionWidgetUser user, bool hold)
@@ -387,12 +393,12 @@ namespace SSSGame
             var slot = new InteractSlot { _requiresHold = hold, keyText = new GameObject("key").AddComponent<TextMeshProUGUI>() };
             var key = $"[{Game.Interact.Key}]";
             slot.keyText.text = hold ? string.Format(LocalizationManager.Instance.Loc("misc.ui_hold_format", false), key) : key;
-            _interactions[user] = new() { [0] = (slot, null) };
+            _interactions[user] = new() { [_interactions.Count] = (slot, null) };
         }
 
         private void Update()
         {
-            if (_shown is WorkSession work) work.RefreshWidgetData(this);
+            _shown?.RefreshWidgetData(this);
         }
 
         /// <summary>The labels the player sees.</summary>
@@ -440,10 +446,8 @@ namespace SSSGame
     /// <summary>A loose item's pick-up-everything-nearby: a press, or a hold where the session uses hold input.</summary>
     public class MultiInteractionProxy : Interaction
     {
-        public const int HoldFrames = 30;
         public static PlayerMultiInteractionConfig Config;
         public NetworkInteractionTable _interactionTable;
-        private int _holdFrom = -1;
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void Start() { }
@@ -464,27 +468,12 @@ namespace SSSGame
         internal override InteractionSession Session(PlayerInteractionAgent agent)
             => agent.Pooled("multi", () => new PlayerMultiInteractionSession { usesHoldInput = Config._usesHoldInput });
 
-        internal override void Press(PlayerInteractionAgent agent, InputAction.CallbackContext ctx)
-        {
-            var session = (PlayerMultiInteractionSession)Session(agent);
-            if (session.usesHoldInput) _holdFrom = Time.frameCount;
-            else PickUpAll();
-        }
+        /// <summary>Whether this pickup waits for a hold of the key, as its session says.</summary>
+        internal bool UsesHold(PlayerInteractionAgent agent) => ((PlayerMultiInteractionSession)Session(agent)).usesHoldInput;
 
-        internal override void Release(PlayerInteractionAgent agent, InputAction.CallbackContext ctx)
-        {
-            if (_holdFrom >= 0) Game.Say("the pick-up-everything hold was let go too soon");
-            _holdFrom = -1;
-        }
+        internal override void Press(PlayerInteractionAgent agent, InputAction.CallbackContext ctx) => PickUpAll();
 
-        internal override void GameTick(PlayerInteractionAgent agent)
-        {
-            if (_holdFrom < 0 || Time.frameCount - _holdFrom < HoldFrames) return;
-            _holdFrom = -1;
-            PickUpAll();
-        }
-
-        private void PickUpAll()
+        internal void PickUpAll()
         {
             FindAllInteractionsAround();
             var taken = _interactionTable.multiInteractionItems.ToList().Select(p => ((PickupInteraction)p).Take()).ToList();

@@ -52,17 +52,25 @@ public sealed class GameWorld(string gameDir)
         Anvil("anvil", new Vector3(12, 0, 0), AnvilInteraction.DieRotationAxis.X, trough, 1024, 1029);
         Anvil("anvil2", new Vector3(13, 0, 0), AnvilInteraction.DieRotationAxis.XZ, null, 1024, 1026, 1029);
 
-        var table = new NetworkInteractionTable();
-        foreach (var (name, distance) in new[] { ("log", 0f), ("stone", 1f), ("stick", 5f), ("branch", 20f), ("resin", 40f) })
-        {
-            var go = Thing("loose " + name, new Vector3(0, 0, 100 + distance), false);
-            go.AddComponent<PickupInteraction>().Info = new ItemInfo { id = 30, name = name };
-            go.AddComponent<MultiInteractionProxy>()._interactionTable = table;
-            go.GetComponent<MultiInteractionProxy>().order = InteractionOrder.TERTIARY;
-            go.SetActive(true);
-        }
+        foreach (var (name, distance) in new[] { ("log", 0f), ("pebble", 1f), ("stick", 5f), ("branch", 20f), ("resin", 40f) })
+            Loose(name, new Vector3(0, 0, 100 + distance));
+        // A pickup whose order the game itself changed.
+        Loose("acorn", new Vector3(0, 0, 300), InteractionOrder.SECONDARY);
 
         BuildUi();
+    }
+
+    private readonly NetworkInteractionTable _table = new();
+
+    private void Loose(string name, Vector3 at, InteractionOrder pickupOrder = InteractionOrder.PRIMARY)
+    {
+        var go = Thing("loose " + name, at, false);
+        var pickup = go.AddComponent<PickupInteraction>();
+        pickup.Info = new ItemInfo { id = 30, name = name };
+        pickup.order = pickupOrder;
+        go.AddComponent<MultiInteractionProxy>()._interactionTable = _table;
+        go.GetComponent<MultiInteractionProxy>().order = InteractionOrder.TERTIARY;
+        go.SetActive(true);
     }
 
     private GameObject Thing(string name, Vector3 at, bool active = true)
@@ -116,7 +124,7 @@ public sealed class GameWorld(string gameDir)
             go.AddComponent<PlayerDrive>()._playerInteractionAgent = agent;
             go.SetActive(true);
             var bag = _containers["inventory"] = _inventory.Container;
-            bag.Slots = 8;
+            bag.Slots = 12;
             bag.Add(new Item { info = _wood, count = 20 });
             bag.Add(new Item { info = _wood, count = 15 });
             bag.Add(new Item { info = _stone, count = 10 });
@@ -264,6 +272,9 @@ public sealed class GameWorld(string gameDir)
             case "refuse-drops": _inventory.RefuseDrops = true; break;
             case "stall-equip": EquipmentManager.Local.EquipFrames = -1; break;
             case "controller": MenuManager.CurrentInputMode = MenuManager.InputMode.Controller; break;
+            case var scatter when scatter.StartsWith("scatter "):
+                for (var i = int.Parse(scatter[8..]); i > 0; i--) Loose($"twig {i}", new Vector3(500 + i * 50, 0, 0));
+                break;
             default: throw new ArgumentException($"unknown game flag '{flag}'");
         }
         Console.WriteLine($"[host] game: {flag}");
@@ -277,6 +288,7 @@ public sealed class GameWorld(string gameDir)
             "prompts" => string.Join(" | ", InteractWidget.Instance?.Prompts() ?? Enumerable.Empty<string>()),
             "position" => _player.transform.position.ToString(),
             "hand" => Game.Hand?.info.name ?? "nothing",
+            "range" => $"{_table.multiInteractionRange} m",
             "actions" => string.Join(", ", new[] { Game.Interact, Game.Rotate, Game.Quench }.Select(a => $"{a}={a.IsPressed()}")),
             "water" => $"{_player.GetPlayerSurvival().GetNormalizedWater():0.00}",
             "selected" => EventSystem.current.currentSelectedGameObject?.name ?? "nothing",
