@@ -382,7 +382,12 @@ namespace SSSGame
             foreach (var interaction in PlayerInteractionAgent.Local.Usable(focus))
             {
                 var session = interaction.Session(PlayerInteractionAgent.Local);
-                if (session is WorkSession work) { _shown = work; work.SetupWidget(this); }
+                if (session is WorkSession work)
+                {
+                    if (!work.Running) work.Interaction = interaction;
+                    _shown = work;
+                    work.SetupWidget(this);
+                }
                 else if (session is PlayerMultiInteractionSession multi) Label(multi, multi.usesHoldInput);
                 else if (interaction is PickupInteraction) Label(PickupInteraction.Prompt, false);
             }
