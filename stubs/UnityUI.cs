@@ -311,6 +311,11 @@ namespace TMPro
         private void Update()
         {
             if (!isFocused) return;
+            if (Input.GetKeyDown(KeyCode.Backspace))
+            {
+                if (_replaceAll) { text = ""; caretPosition = 0; _replaceAll = false; }
+                else if (caretPosition > 0) { text = text.Remove(caretPosition - 1, 1); caretPosition--; }
+            }
             if (Input.GetKeyDown(KeyCode.Return))
             {
                 isFocused = false;

@@ -187,6 +187,78 @@ public sealed class GameWorld(string gameDir)
         rename.InputFieldHelper = field.AddComponent<InputFieldHelper>();
         rename.InputFieldHelper.inputField = field.AddComponent<TMP_InputField>();
         rename.InputFieldHelper.inputField.text = "New Settlement";
+
+        BuildLoadScreen();
+        BuildTitle();
+    }
+
+    /// <summary>A few saves under the game folder, unless it has its own.</summary>
+    private void WriteSaves(string root)
+    {
+        if (Directory.Exists(root)) return;
+        void Save(string id, string lines, string alias = null)
+        {
+            Directory.CreateDirectory(Path.Combine(root, id));
+            File.WriteAllText(Path.Combine(root, id, "session.txt"), lines.Replace(';', '\n'));
+            if (alias != null) File.WriteAllText(Path.Combine(root, id, "alias"), alias);
+        }
+        Save("riverside", "name = Riverside;saved = 2026-03-01", "  Camp by the river\r\nold name\n");
+        Save("hilltop", "name = Hilltop;saved = 2026-02-01");
+        Save("riverside-backup", "name = Riverside;saved = 2026-04-01;backup = 1");
+        Save("campaign", "name = The Saga;saved = 2026-05-01;campaign = 3,1");
+        Save("friends", "name = Friends;saved = 2026-06-01;owner = false");
+        Save("broken", "name = Broken;saved = 2026-07-01;corrupted = true");
+    }
+
+    private StorageManager Storage()
+    {
+        var root = Path.Combine(gameDir, "Saves");
+        WriteSaves(root);
+        return new StorageManager(root);
+    }
+
+    private void BuildLoadScreen()
+    {
+        var page = AddScreen<HostTabPage>("load");
+        page.savesToggleGroup = page.gameObject.AddComponent<ToggleGroup>();
+        page.playButton = Button("LoadButton", page.transform, "Load", new Vector2(960, 100));
+    }
+
+    /// <summary>The load screen lists every save as a toggle row.</summary>
+    private void FillLoadScreen(HostTabPage page)
+    {
+        if (page.GetComponentsInChildren<SaveSlotPanel>(true).Count > 0) return;
+        var sessions = Storage().ReadAllSessions().Result;
+        for (var i = 0; i < sessions.Count; i++)
+        {
+            var row = Rect("save " + sessions[i].metadata.sessionId, page.transform, new Vector2(960, 900 - i * 60), new Vector2(600, 50));
+            row.gameObject.AddComponent<Image>();
+            var panel = row.gameObject.AddComponent<SaveSlotPanel>();
+            panel.sessionID = sessions[i].metadata.sessionId;
+            panel.Data = sessions[i];
+            row.gameObject.AddComponent<Toggle>().group = page.savesToggleGroup;
+        }
+    }
+
+    /// <summary>The title screen's buttons: a vertical column of Play, Settings and Quit in a panel.</summary>
+    private void BuildTitle()
+    {
+        var title = Full("title", _ui).gameObject;
+        title.SetActive(false);
+        var menu = title.AddComponent<MainMenu>();
+        menu._storageManager = Storage();
+        menu.buttonsParent = Full("Buttons", title.transform).gameObject;
+        var panel = Rect("ButtonsPanel", menu.buttonsParent.transform, new Vector2(300, 540), new Vector2(400, 200));
+        var column = Full("MainButtonGroup", panel);
+        var layout = column.gameObject.AddComponent<VerticalLayoutGroup>();
+        layout.spacing = 10;
+        foreach (var (name, key) in new[] { ("ButtonPlay", "common.play"), ("ButtonSettings", "common.settings"), ("ButtonQuit", "common.quit") })
+        {
+            var button = Button(name, column, "", Vector2.zero);
+            button.gameObject.GetComponentInChildren<TextMeshProUGUI>(true).gameObject.AddComponent<LocalizedText>().SetLocalizationKey(key);
+            var label = LocalizationManager.Instance.Loc(key);
+            button.onClick.AddListener(new UnityEngine.Events.UnityAction((Action)(() => Game.Say($"{label} pressed"))));
+        }
     }
 
     private T AddScreen<T>(string name) where T : Menu, new()
@@ -254,6 +326,18 @@ public sealed class GameWorld(string gameDir)
 
     public void Open(string name)
     {
+        if (name == "title")
+        {
+            Find("UI").transform.Find("title").gameObject.SetActive(true);
+            return;
+        }
+        if (name == "load")
+        {
+            var page = (HostTabPage)_screens["load"];
+            FillLoadScreen(page);
+            page.Show(true);
+            return;
+        }
         if (name == "rename") _screens["pause"].Open();
         if (!_screens.TryGetValue(name, out var menu)) throw new ArgumentException($"no screen '{name}'");
         menu.Open();
@@ -280,6 +364,14 @@ public sealed class GameWorld(string gameDir)
         Console.WriteLine($"[host] game: {flag}");
     }
 
+    private static string Title()
+    {
+        var panel = (RectTransform)Find("ButtonsPanel").transform;
+        var rows = panel.GetChild(0).Children.Where(c => c.gameObject.activeSelf)
+            .Select(c => $"{c.gameObject.name} '{c.gameObject.GetComponentInChildren<TMP_Text>()?.text}'");
+        return $"{string.Join(" | ", rows)}; panel {panel.sizeDelta.y:0} high";
+    }
+
     public void Show(string what)
     {
         string text = what switch
@@ -297,6 +389,7 @@ public sealed class GameWorld(string gameDir)
                 : "closed",
             "selection" => $"{_inventory.SelectedCount} selected",
             "screens" => string.Join(", ", World.Objects.Where(o => o.activeInHierarchy && o.GetComponent<Menu>() is { IsActive: true }).Select(o => o.name)),
+            "title" => Title(),
             "config" => File.ReadAllText(Path.Combine(BepInEx.Paths.ConfigPath, "ixretro.easykey.cfg")),
             "tools" => string.Join(", ", World.Objects.Where(o => o.name == "EasyKey_Tool").Select(o => $"{o.name} on {o.transform.parent.gameObject.name}")),
             _ when _containers.TryGetValue(what, out var c) => Item.List(c.Items),
