@@ -66,9 +66,9 @@ namespace UnityEngine.EventSystems
 {
     public class AbstractEventData : Il2CppSystem.Object;
 
-    public class BaseEventData(EventSystem eventSystem) : AbstractEventData
+    public class BaseEventData : AbstractEventData
     {
-        public EventSystem currentInputModule => eventSystem;
+        public BaseEventData(EventSystem eventSystem) { }
     }
 
     public class PointerEventData(EventSystem eventSystem) : BaseEventData(eventSystem)
@@ -174,7 +174,6 @@ namespace UnityEngine.UI
     {
         public bool isOn { get; set; }
         public ToggleGroup group { get; set; }
-        public event Action<bool> onValueChanged;
 
         internal override void Click(PointerEventData data) => OnPointerClick(data);
 
@@ -191,7 +190,6 @@ namespace UnityEngine.UI
                 foreach (var other in World.Objects.SelectMany(o => o.Components.OfType<Toggle>()).Where(t => t != this && t.group == group))
                     other.isOn = false;
             isOn = value;
-            onValueChanged?.Invoke(value);
         }
     }
 
@@ -275,7 +273,6 @@ namespace TMPro
     public class TMP_InputField : Selectable
     {
         public class SubmitEvent : UnityEvent<string>;
-        public class OnChangeEvent : UnityEvent<string>;
 
         public string text { get; set; } = "";
         public SubmitEvent onSubmit { get; } = new();
@@ -283,7 +280,6 @@ namespace TMPro
         public int caretPosition { get; set; }
         public bool isFocused { get; private set; }
         public bool wasCanceled { get; private set; }
-        public bool Numeric { get; set; }
 
         /// <summary>Starts editing with the whole text selected, so typing replaces it.</summary>
         public void ActivateInputField()
