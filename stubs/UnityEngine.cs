@@ -193,23 +193,10 @@ namespace UnityEngine
 
     public class Behaviour : Component
     {
-        private bool _enabled = true;
         internal bool Started;
         internal bool Awoken;
 
-        public bool enabled
-        {
-            get => _enabled;
-            set
-            {
-                if (_enabled == value) return;
-                _enabled = value;
-                if (!gameObject.activeInHierarchy) return;
-                if (value) Enable(); else World.Call(this, "OnDisable");
-            }
-        }
-
-        public bool isActiveAndEnabled => _enabled && !Destroyed && gameObject.activeInHierarchy;
+        public bool isActiveAndEnabled => !Destroyed && gameObject.activeInHierarchy;
 
         internal void Enable()
         {
@@ -414,7 +401,6 @@ namespace UnityEngine
         public float magnitude => MathF.Sqrt(x * x + y * y + z * z);
         public static Vector3 operator +(Vector3 a, Vector3 b) => new(a.x + b.x, a.y + b.y, a.z + b.z);
         public static Vector3 operator -(Vector3 a, Vector3 b) => new(a.x - b.x, a.y - b.y, a.z - b.z);
-        public static Vector3 operator -(Vector3 a) => new(-a.x, -a.y, -a.z);
         public static Vector3 operator *(Vector3 a, float d) => new(a.x * d, a.y * d, a.z * d);
         public override string ToString() => $"({x:0.00}, {y:0.00}, {z:0.00})";
     }
