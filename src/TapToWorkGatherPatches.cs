@@ -6,14 +6,14 @@ namespace AskaEasyKey;
 public static class TapToWorkGather
 {
     /// <summary>
-    /// The gather session serves both gathering and drinking; the UseAdvanced mode is gated by the
+    /// The gather session serves both gathering and drinking; the Drink mode is gated by the
     /// drink setting and every other mode by the gather setting.
     /// </summary>
     private static bool On(SSSGame.PlayerGatherInteractionConfig.PlayerGatherInteractionSession session)
     {
         try
         {
-            return session._gatherMode == SSSGame.PlayerGatherInteractionConfig.PlayerGatherInteractionSession.GatherMode.UseAdvanced
+            return session._gatherMode == SSSGame.PlayerGatherInteractionConfig.PlayerGatherInteractionSession.GatherMode.Drink
                 ? EasyKeyConfig.TapDrinkOn
                 : EasyKeyConfig.TapGatherOn;
         }

@@ -262,7 +262,7 @@ namespace SSSGame
     {
         public class PlayerGatherInteractionSession : WorkSession
         {
-            public enum GatherMode { Gather, Drink, UseAdvanced }
+            public enum GatherMode { Gather, Drink }
 
             public string _actionStarted;
             public GatherMode _gatherMode;

@@ -49,6 +49,14 @@ public class TapToWorkTests
     }
 
     [Fact]
+    public void DrinkAnswersToTheDrinkSettingWithGatheringOff()
+    {
+        var output = At("well", "game water 0.89\ntap E\nframes 100\nshow water\n", "TapGatherEnabled = false\n");
+        Assert.Contains("drink auto-stop", output);
+        Assert.Contains("[show] water: 0.99", output);
+    }
+
+    [Fact]
     public void FireEndsByItselfWhenItCatches()
     {
         var output = At("campfire", "tap E\nframes 160\n");
