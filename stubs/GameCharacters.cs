@@ -97,11 +97,17 @@ namespace SSSGame
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         public bool TryMatchTarget(Interaction target) => target != null && target.Reachable;
 
-        /// <summary>Turns to face <paramref name="target"/>: the old focus is released, the new one touched.</summary>
+        /// <summary>
+        /// Turns to face <paramref name="target"/>: the old focus is released, its work ends with no
+        /// cancel callback and the prompt clears; the new one is touched.
+        /// </summary>
         public void Face(GameObject target)
         {
             if (_focus != null)
-                foreach (var i in _focus.GetComponents<Interaction>()) i._OnPickableTouch(this, false);
+            {
+                foreach (var i in _focus.GetComponents<Interaction>()) { i._OnPickableTouch(this, false); i.Abandon(); }
+                InteractWidget.Instance?.Show(null);
+            }
             _focus = target;
             if (target == null) return;
             transform.position = target.transform.position;

@@ -40,6 +40,8 @@ namespace SSSGame
         internal virtual void Press(PlayerInteractionAgent agent, InputAction.CallbackContext ctx) { }
         internal virtual void Release(PlayerInteractionAgent agent, InputAction.CallbackContext ctx) { }
         internal virtual void GameTick(PlayerInteractionAgent agent) { }
+        /// <summary>The agent turned away: the game releases this interaction's session.</summary>
+        internal virtual void Abandon() { }
     }
 
     /// <summary>A target of hold work: so many units of work, done one a pace, with a tool if it names one.</summary>
@@ -75,6 +77,11 @@ namespace SSSGame
         internal override void GameTick(PlayerInteractionAgent agent)
         {
             if (_session != null && _session.Interaction == this) _session.Tick();
+        }
+
+        internal override void Abandon()
+        {
+            if (_session != null && _session.Interaction == this) _session.GameCancel();
         }
     }
 
@@ -129,7 +136,7 @@ namespace SSSGame
             Game.Say($"{Target.Kind} started at {Target.name}");
         }
 
-        protected void GameCancel()
+        protected internal void GameCancel()
         {
             _successAt = -1;
             _equipAt = -1;
@@ -436,12 +443,15 @@ namespace SSSGame
 
         internal override void Press(PlayerInteractionAgent agent, InputAction.CallbackContext ctx)
         {
-            Game.Say($"picked up {Take()}");
+            Game.Say(Take() is { } taken ? $"picked up {taken}" : $"no room in the inventory for {gameObject.name}");
         }
 
+        /// <summary>Puts the item in the inventory and takes it off the ground; null when it does not fit.</summary>
         internal string Take()
         {
-            WorkSession.Inventory.Container.Put(Info, 1);
+            var container = WorkSession.Inventory.Container;
+            if (container.Room(Info) < 1) return null;
+            container.Put(Info, 1);
             Destroy(gameObject);
             gameObject.SetActive(false);
             return gameObject.name;
@@ -481,7 +491,7 @@ namespace SSSGame
         internal void PickUpAll()
         {
             FindAllInteractionsAround();
-            var taken = _interactionTable.multiInteractionItems.ToList().Select(p => ((PickupInteraction)p).Take()).ToList();
+            var taken = _interactionTable.multiInteractionItems.ToList().Select(p => ((PickupInteraction)p).Take()).Where(n => n != null).ToList();
             Game.Say($"picked up {taken.Count} item(s): {string.Join(", ", taken)}");
         }
     }

@@ -110,6 +110,10 @@ namespace UnityEngine.EventSystems
 
         private void Update()
         {
+            // Return submits to the selected object, unless a text field being edited takes it.
+            if (Input.GetKeyDown(KeyCode.Return) && currentSelectedGameObject != null
+                && !World.Objects.Any(o => o.activeInHierarchy && o.GetComponent<TMPro.TMP_InputField>() is { isFocused: true }))
+                currentSelectedGameObject.GetComponent<UI.Selectable>()?.Submit(new BaseEventData(this));
             for (var button = 0; button < 2; button++)
             {
                 var data = new PointerEventData(this) { position = Input.mousePosition, button = (PointerEventData.InputButton)button };
@@ -154,6 +158,7 @@ namespace UnityEngine.UI
         public bool interactable { get; set; } = true;
         public bool IsInteractable() => interactable;
         internal virtual void Click(PointerEventData data) { }
+        internal virtual void Submit(BaseEventData data) { }
     }
 
     public class Button : Selectable
@@ -166,6 +171,8 @@ namespace UnityEngine.UI
         {
             if (IsInteractable()) onClick.Invoke();
         }
+
+        internal override void Submit(BaseEventData data) => Click(null);
     }
 
     public class ToggleGroup : MonoBehaviour;
@@ -176,6 +183,7 @@ namespace UnityEngine.UI
         public ToggleGroup group { get; set; }
 
         internal override void Click(PointerEventData data) => OnPointerClick(data);
+        internal override void Submit(BaseEventData data) => OnSubmit(data);
 
         /// <summary>A click flips the toggle; turning one on turns the rest of its group off.</summary>
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]

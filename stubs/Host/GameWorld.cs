@@ -372,6 +372,14 @@ public sealed class GameWorld(string gameDir)
         return $"{string.Join(" | ", rows)}; panel {panel.sizeDelta.y:0} high";
     }
 
+    /// <summary>The save rows, the selected one in brackets, and whether the Load button shows.</summary>
+    private string LoadScreen()
+    {
+        var page = (HostTabPage)_screens["load"];
+        var rows = page.GetComponentsInChildren<SaveSlotPanel>(true).Select(p => p.GetComponent<Toggle>().isOn ? $"[{p.sessionID}]" : p.sessionID);
+        return $"{string.Join(", ", rows)}; Load button {(page.playButton.gameObject.activeSelf ? "shown" : "hidden")}";
+    }
+
     public void Show(string what)
     {
         string text = what switch
@@ -390,6 +398,7 @@ public sealed class GameWorld(string gameDir)
             "selection" => $"{_inventory.SelectedCount} selected",
             "screens" => string.Join(", ", World.Objects.Where(o => o.activeInHierarchy && o.GetComponent<Menu>() is { IsActive: true }).Select(o => o.name)),
             "title" => Title(),
+            "load" => LoadScreen(),
             "config" => File.ReadAllText(Path.Combine(BepInEx.Paths.ConfigPath, "ixretro.easykey.cfg")),
             "tools" => string.Join(", ", World.Objects.Where(o => o.name == "EasyKey_Tool").Select(o => $"{o.name} on {o.transform.parent.gameObject.name}")),
             _ when _containers.TryGetValue(what, out var c) => Item.List(c.Items),

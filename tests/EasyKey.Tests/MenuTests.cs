@@ -19,7 +19,7 @@ public class MenuTests
         Assert.Equal(1, HostRun.Count(empty, "confirmed with"));
         Assert.Contains("[game] rename confirmed with 'Ash'", empty);
 
-        var off = HostRun.Run(Rename + "type Winterhold\ntap Return\nframes 3\nshow field\n", "EnhancedDialogEnabled = false\n");
+        var off = HostRun.Run(Rename + "type Winterhold\nshow field\n", "EnhancedDialogEnabled = false\n");
         Assert.Contains("[show] field: 'New Settlement'", off);
         var controller = HostRun.Run("game controller\n" + Rename + "type Winterhold\nshow field\n");
         Assert.Contains("[show] field: 'New Settlement'", controller);
@@ -47,6 +47,13 @@ public class MenuTests
         var off = HostRun.Run(Load + "tap Mouse0 1\nframes 1\ntap Mouse0 1\nframes 3\npoint Load\n", "LoadScreenEnabled = false\n");
         Assert.DoesNotContain("loading save", off);
         Assert.Contains("no UI object or label 'Load' shows", off);
+    }
+
+    [Fact]
+    public void ReturnOnTheSelectedSaveKeepsItSelected()
+    {
+        var output = HostRun.Run(Load + "tap Mouse0 1\nframes 40\ntap Return 1\nframes 2\nshow load\n");
+        Assert.Contains("friends, [hilltop], riverside, riverside-backup; Load button shown", output);
     }
 
     [Fact]
