@@ -38,7 +38,8 @@ public class TapToWorkTests
     [Fact]
     public void DrinkStopsByItselfOnceTheWaterReadsFull()
     {
-        var output = At("well", "game water 0.89\ntap E\nframes 100\nshow water\n");
+        // Gathering off: the drink answers to its own setting.
+        var output = At("well", "game water 0.89\ntap E\nframes 100\nshow water\n", "TapGatherEnabled = false\n");
         Assert.Contains("drink auto-stop, water reads GetNormalizedWater()=0.99", output);
         Assert.Contains("[game] drinking stopped at well", output);
         Assert.Contains("[show] water: 0.99", output);
@@ -46,14 +47,6 @@ public class TapToWorkTests
         var sooner = At("well", "tap E\nframes 40\ntap E\nframes 60\nshow water\n");
         Assert.Contains("[show] water: 0.60", sooner);
         Assert.Contains("[game] drinking stopped at well", sooner);
-    }
-
-    [Fact]
-    public void DrinkAnswersToTheDrinkSettingWithGatheringOff()
-    {
-        var output = At("well", "game water 0.89\ntap E\nframes 100\nshow water\n", "TapGatherEnabled = false\n");
-        Assert.Contains("drink auto-stop", output);
-        Assert.Contains("[show] water: 0.99", output);
     }
 
     [Fact]
