@@ -4,7 +4,7 @@ using SSSGame;
 using SSSGame.Controllers;
 using UnityEngine;
 
-namespace AskaEasyKey;
+namespace AskaEasyKey.Older;
 
 /// Double-tapping a movement direction makes the character keep walking that way on its own.
 ///

@@ -3,7 +3,7 @@ using SandSailorStudio.Inventory;
 using SSSGame.UI;
 using UnityEngine;
 
-namespace AskaEasyKey;
+namespace AskaEasyKey.Older;
 
 /// Dropping one item from a stack drops every other stack of the same type too.
 ///

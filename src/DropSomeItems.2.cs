@@ -3,7 +3,7 @@ using SandSailorStudio.Inventory;
 using SSSGame;
 using SSSGame.UI;
 
-namespace AskaEasyKey;
+namespace AskaEasyKey.Older;
 
 /// Drops a specific count of the stacks the clicked item belongs to, by taking items off those
 /// stacks only, starting with the clicked stack.

@@ -4,7 +4,7 @@ using BepInEx.Configuration;
 using BepInEx.Logging;
 using UnityEngine;
 
-namespace AskaEasyKey;
+namespace AskaEasyKey.Older;
 
 /// <summary>
 /// Reads every setting once at startup into plain flags, so feature code never reads a config entry

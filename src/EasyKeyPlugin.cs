@@ -13,7 +13,7 @@ using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.UI;
 
-namespace AskaEasyKey;
+namespace AskaEasyKey.Older;
 
 [HarmonyPatch]
 public static class HoldPromptStrip

@@ -1,6 +1,6 @@
 using UnityEngine;
 
-namespace AskaEasyKey;
+namespace AskaEasyKey.Older;
 
 // Runs the mod's per-frame features.
 public class EasyKeyTool : MonoBehaviour

@@ -15,7 +15,7 @@ using UnityEngine.Events;
 using UnityEngine.EventSystems;
 using UnityEngine.UI;
 
-namespace AskaEasyKey;
+namespace AskaEasyKey.Older;
 
 // Makes the name, password and count dialogs ready to type in when they open, confirms them with
 // Enter through the dialog's own OK button, and lets Escape cancel the edit and back out of the

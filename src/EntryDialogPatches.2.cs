@@ -2,7 +2,7 @@ using HarmonyLib;
 using SandSailorStudio.UI;
 using SSSGame.UI;
 
-namespace AskaEasyKey;
+namespace AskaEasyKey.Older;
 
 // Hooks the activation of the name, password and count dialogs, and the menu's back press.
 [HarmonyPatch]

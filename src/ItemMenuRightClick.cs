@@ -4,7 +4,7 @@ using HarmonyLib;
 using SSSGame.UI;
 using UnityEngine;
 
-namespace AskaEasyKey
+namespace AskaEasyKey.Older
 {
     /// <summary>
     /// Opens the item menu instead of squeezing a stack.

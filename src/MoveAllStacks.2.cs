@@ -3,7 +3,7 @@ using Il2CppInterop.Runtime;
 using SandSailorStudio.Inventory;
 using SSSGame.UI;
 
-namespace AskaEasyKey
+namespace AskaEasyKey.Older
 {
     /// <summary>
     /// Moves every stack of the clicked item through the game's own move, clicked stack first,

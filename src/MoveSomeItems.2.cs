@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using SandSailorStudio.Inventory;
 using SSSGame.UI;
 
-namespace AskaEasyKey
+namespace AskaEasyKey.Older
 {
     /// <summary>
     /// Moves a chosen number of an item across its stacks, clicked stack first, and stops

@@ -3,7 +3,7 @@ using SSSGame;
 using SSSGame.Network;
 using HarmonyLib;
 
-namespace AskaEasyKey
+namespace AskaEasyKey.Older
 {
     /// <summary>
     /// Widens the radius a multi-pickup press considers.

@@ -4,7 +4,7 @@ using SSSGame.Network;
 using HarmonyLib;
 using UnityEngine;
 
-namespace AskaEasyKey
+namespace AskaEasyKey.Older
 {
     /// <summary>
     /// Makes the multi-pickup a single press that takes priority.
@@ -39,7 +39,7 @@ namespace AskaEasyKey
             }
 
             // Set at Start, so only proxies started after the patch is installed are promoted.
-            __instance.order = InteractionOrder.Primary;
+            __instance.order = InteractionOrder.PRIMARY;
             _proxiesPromoted++;
 
             if (_proxiesPromoted <= LoggedInstances)
@@ -65,14 +65,14 @@ namespace AskaEasyKey
             if (__instance.TryCast<PickupInteraction>() == null) return;
 
             // Only a primary pickup is changed.
-            if (__instance.order != InteractionOrder.Primary) return;
+            if (__instance.order != InteractionOrder.PRIMARY) return;
 
             // Only one that carries the multi-interaction proxy.
             if (__instance.GetComponent<MultiInteractionProxy>() == null) return;
 
             // Retiring the primary pickup leaves the promoted proxy as the primary action on that
             // object.
-            __instance.order = InteractionOrder.Ignore;
+            __instance.order = InteractionOrder.IGNORE;
             _pickupsRetired++;
 
             if (_pickupsRetired <= LoggedInstances)

@@ -6,7 +6,7 @@ using SSSGame;
 using SSSGame.UI;
 using UnityEngine;
 
-namespace AskaEasyKey;
+namespace AskaEasyKey.Older;
 
 /// <summary>
 /// Every stack of one item kind wherever that panel's own container shows it.

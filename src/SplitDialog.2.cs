@@ -5,7 +5,7 @@ using SandSailorStudio.UI;
 using SSSGame.UI;
 using UnityEngine;
 
-namespace AskaEasyKey;
+namespace AskaEasyKey.Older;
 
 /// <summary>
 /// The game's quantity dialog, opened over an item with a chosen maximum; the count

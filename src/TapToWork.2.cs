@@ -7,7 +7,7 @@ using SandSailorStudio.Inventory;
 using SSSGame;
 using AskaShared.Game;
 
-namespace AskaEasyKey
+namespace AskaEasyKey.Older
 {
     internal static partial class TapToWork
     {
