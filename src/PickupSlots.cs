@@ -256,10 +256,10 @@ public static class PickupSlots
     {
         // Compared by native pointer, since two interop wrappers can stand for the same game
         // object. Only items in Touched are asked whether the agent touches them.
-        var pointer = ((Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase)interaction).Pointer;
+        var pointer = interaction.Pointer;
         for (int i = 0; i < Touched.Count; i++)
         {
-            if (((Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase)Touched[i]).Pointer == pointer)
+            if (Touched[i].Pointer == pointer)
                 return interaction.IsTouchedByAgent(_agentKey);
         }
         return false;
@@ -380,8 +380,8 @@ public static class PickupSlots
         // Only the local agent's touches are kept, so a rewrite can release and re-touch them.
         if (__instance == null || agent == null || agent.Pointer != _agentPointer)
             return;
-        var pointer = ((Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase)__instance).Pointer;
-        int at = Touched.FindIndex(i => i != null && ((Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase)i).Pointer == pointer);
+        var pointer = __instance.Pointer;
+        int at = Touched.FindIndex(i => i != null && i.Pointer == pointer);
         if (touched && at < 0)
         {
             // Destroyed items are dropped as new ones come in.

@@ -99,10 +99,10 @@ namespace SandSailorStudio.UI
         private void Awake()
         {
             ConfirmButton.onClick = new Button.ButtonClickedEvent();
-            ConfirmButton.onClick.AddListener(new UnityAction((Action)Confirm));
+            ConfirmButton.onClick.AddListener(new UnityAction(Confirm));
             if (CancelButton == null) return;
             CancelButton.onClick = new Button.ButtonClickedEvent();
-            CancelButton.onClick.AddListener(new UnityAction((Action)OnBackPressed));
+            CancelButton.onClick.AddListener(new UnityAction(OnBackPressed));
         }
 
         protected override void Activate(MenuParameters parameters) => OnActivate();
@@ -245,7 +245,7 @@ namespace SSSGame.UI
         private void Awake()
         {
             playButton.onClick = new Button.ButtonClickedEvent();
-            playButton.onClick.AddListener(new UnityAction((Action)(() => Game.Say($"loading save '{SelectedSessionData.metadata.sessionId}'"))));
+            playButton.onClick.AddListener(new UnityAction(() => Game.Say($"loading save '{SelectedSessionData.metadata.sessionId}'")));
         }
 
         private void Update() => playButton.gameObject.SetActive(SelectedSessionData != null);
