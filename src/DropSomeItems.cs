@@ -42,7 +42,7 @@ internal static class DropSomeItems
 
         var panels = stacks.ClickedFirst();
         var selected = 0;  // Items handed to SelectItem so far.
-        var pickedSlot = 0; // Of those, how many are in the first one.
+        var fromClicked = 0; // Of those, how many are in the first one.
         var skipped = 0;
 
         // Stops as soon as count is reached. A count of zero or less selects nothing but still
@@ -60,10 +60,10 @@ internal static class DropSomeItems
             var take = Math.Min(count - selected, item.count);
             inventory.SelectItem(item, take);
             selected += take;
-            // If the clicked panel is skipped, pickedSlot stays 0.
+            // If the clicked panel is skipped, fromClicked stays 0.
             if (i == 0)
             {
-                pickedSlot = take;
+                fromClicked = take;
             }
         }
 
@@ -88,7 +88,7 @@ internal static class DropSomeItems
         {
             Plugin.Log.LogInfo(
                 $"DropSome: {selected} of {count} {stacks.ItemName} dropped, " +
-                $"{pickedSlot} from the clicked stack. " +
+                $"{fromClicked} from the clicked stack. " +
                 $"candidates={panels.Count} skipped={skipped}");
         }
     }

@@ -109,8 +109,8 @@ internal static partial class ItemMenu
             if (_panel != null && go.transform.IsChildOf(_panel)) return null;
             // GetComponentInParent also matches the hit object itself, so a hit on any child of a
             // slot resolves to that slot.
-            var bp = go.GetComponentInParent<ItemThumbnailPanel>();
-            if (bp != null) return bp;
+            var slot = go.GetComponentInParent<ItemThumbnailPanel>();
+            if (slot != null) return slot;
         }
         return null;
     }

@@ -276,13 +276,13 @@ namespace AskaEasyKey
 
         private static void ReportOnce(ConfirmActionMenu menu, string problem)
         {
-            string where = menu.GetIl2CppType().Name;
+            string dialog = menu.GetIl2CppType().Name;
             // The key is the type name followed by the problem, so each dialog type logs each
             // problem once.
-            if (!Reported.Add(where + problem))
+            if (!Reported.Add(dialog + problem))
                 return;
             Plugin.Log.LogError(
-                $"{Prefix} {where} {problem}, so it keeps the game's behaviour.");
+                $"{Prefix} {dialog} {problem}, so it keeps the game's behaviour.");
         }
     }
 }

@@ -24,14 +24,14 @@ internal static partial class MoveAllStacks
             return;
 
         // The clicked slot first: if the game refuses it, nothing else moves.
-        var owner = slot.Item;
+        var clicked = slot.Item;
         // Container and count are read before the move so Moved can compare them with the state
         // after it.
-        nint ownerOwner = SameTypeStacks.PointerOf(owner.Container);
-        int ownerCount = owner.count;
+        nint clickedContainer = SameTypeStacks.PointerOf(clicked.Container);
+        int clickedCount = clicked.count;
         move(slot);
 
-        if (!Moved(owner, ownerOwner, ownerCount))
+        if (!Moved(clicked, clickedContainer, clickedCount))
         {
             if (Plugin.DebugLogging)
                 Plugin.Log.LogInfo(
@@ -51,10 +51,10 @@ internal static partial class MoveAllStacks
             if (!stacks.StillHolds(other, out Item item))    // no longer holds a stack of this item
             { skipped++; continue; }
 
-            nint owner2 = SameTypeStacks.PointerOf(item.Container);
+            nint container = SameTypeStacks.PointerOf(item.Container);
             int count = item.count;
             move(other);
-            if (!Moved(item, owner2, count))
+            if (!Moved(item, container, count))
             {
                 // One refusal ends the run; later stacks are not tried.
                 stopped = true;

@@ -192,7 +192,7 @@ public static class PickupSlots
     {
         bool proxyTouched = IsTouched(proxy);
         bool pickupTouched = pickup != null && IsTouched(pickup);
-        long tT = (proxyTouched || pickupTouched) ? Stopwatch.GetTimestamp() : 0;
+        long touchStart = (proxyTouched || pickupTouched) ? Stopwatch.GetTimestamp() : 0;
 
         // A touched item is released before its order changes and touched again afterwards, so the
         // agent rebuilds its state for the item in its new slot.
@@ -218,7 +218,7 @@ public static class PickupSlots
                 pickup._OnPickableTouch(_agentKey, true);
 
             _released += (proxyTouched ? 1 : 0) + (pickupTouched ? 1 : 0);
-            _touchMs += Ms(tT);
+            _touchMs += Ms(touchStart);
         }
 
         _items++;

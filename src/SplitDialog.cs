@@ -114,15 +114,15 @@ internal static class SplitDialog
         try
         {
             var split = menu.TryCast<ItemSplitMenu>();
-            var where = split == null ? null : split.increaseDecreasePanel;
-            if (where == null)
+            var counter = split == null ? null : split.increaseDecreasePanel;
+            if (counter == null)
             {
                 Plugin.Log.LogError($"{Prefix} the confirmed dialog has no counter; nothing was moved or dropped.");
                 return;
             }
 
             // The count passed on is the counter's value when Ok was pressed.
-            onConfirm(where.Value);
+            onConfirm(counter.Value);
         }
         catch (Exception error)
         {
