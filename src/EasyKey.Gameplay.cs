@@ -187,13 +187,13 @@ internal static partial class ItemMenu
         var have = stacks == null ? 0 : stacks.Total();
         if (movable)
         {
-            AddEntry(template, ModStrings.Get("menu.move"), Move);
-            AddEntry(template, ModStrings.Get("menu.moveAll"), MoveAll);
-            if (have > 1) AddEntry(template, ModStrings.Get("menu.moveSome"), MoveSome);
+            AddEntry(template, ModStrings.Get(Strings.MenuMove), Move);
+            AddEntry(template, ModStrings.Get(Strings.MenuMoveAll), MoveAll);
+            if (have > 1) AddEntry(template, ModStrings.Get(Strings.MenuMoveSome), MoveSome);
         }
-        AddEntry(template, ModStrings.Get("menu.drop"), Drop);
-        AddEntry(template, ModStrings.Get("menu.dropAll"), DropAll);
-        if (have > 1) AddEntry(template, ModStrings.Get("menu.dropSome"), DropSome);
+        AddEntry(template, ModStrings.Get(Strings.MenuDrop), Drop);
+        AddEntry(template, ModStrings.Get(Strings.MenuDropAll), DropAll);
+        if (have > 1) AddEntry(template, ModStrings.Get(Strings.MenuDropSome), DropSome);
 
         // This runs after all entries exist, so every label is measured together.
         FitEntries();

@@ -260,15 +260,15 @@ static partial class ItemMenu
         int count = stacks == null ? 0 : stacks.Total();
         if (sameHost)
         {
-            AddEntry(template, AskaShared.Game.ModStrings.Get("menu.move"), Move);
-            AddEntry(template, AskaShared.Game.ModStrings.Get("menu.moveAll"), MoveAll);
+            AddEntry(template, AskaShared.Game.ModStrings.Get(Strings.MenuMove), Move);
+            AddEntry(template, AskaShared.Game.ModStrings.Get(Strings.MenuMoveAll), MoveAll);
             // A count of one leaves nothing to choose, so the count dialog entries are added only
             // when the same-type stacks hold more than one item.
-            if (count > 1) AddEntry(template, AskaShared.Game.ModStrings.Get("menu.moveSome"), MoveSome);
+            if (count > 1) AddEntry(template, AskaShared.Game.ModStrings.Get(Strings.MenuMoveSome), MoveSome);
         }
-        AddEntry(template, AskaShared.Game.ModStrings.Get("menu.drop"), Drop);
-        AddEntry(template, AskaShared.Game.ModStrings.Get("menu.dropAll"), DropAll);
-        if (count > 1) AddEntry(template, AskaShared.Game.ModStrings.Get("menu.dropSome"), DropSome);
+        AddEntry(template, AskaShared.Game.ModStrings.Get(Strings.MenuDrop), Drop);
+        AddEntry(template, AskaShared.Game.ModStrings.Get(Strings.MenuDropAll), DropAll);
+        if (count > 1) AddEntry(template, AskaShared.Game.ModStrings.Get(Strings.MenuDropSome), DropSome);
         FitEntries();
     }
 

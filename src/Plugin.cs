@@ -29,7 +29,7 @@ public class Plugin : BasePlugin
     {
         // Assigned first, since the string, config and switch set-up below log through it.
         Log = base.Log;
-        AskaShared.Game.ModStrings.Init(Log, "[EasyKey][strings]");
+        ModStrings.Init(Log, "[EasyKey][strings]");
 
         EasyKeyConfig.Init(Config);
         Log.LogInfo($"{PluginName}: resolved switches - {EasyKeyConfig.DescribeSwitches()}.");
