@@ -119,7 +119,7 @@ public static class AutoMove
     }
 
     /// <summary>
-    /// Called from <see cref="Plugin"/> each time a new local character is found.
+    /// Called from <see cref="EasyKeyTool"/> each time a new local character is found.
     /// Records the id of its drive, so the postfix ignores every other drive.
     /// </summary>
     internal static void OnLocalPlayerSpawned()

@@ -547,7 +547,7 @@ namespace AskaEasyKey.Older
             var anvil = _session == null ? null : _session.TryCast<PlayerAnvilInteractionConfig.PlayerAnvilInteractionSession>();
             if ((harvest == null && build == null && anvil == null) || !_hasStoredAbort)
             {
-                Plugin.Log.LogWarning("TapToWork: the swap hold has no captured cancel to replay, so the session is left to the game's unfocus release (the phase 11 state) and the toggle is cleared.");
+                Plugin.Log.LogWarning("TapToWork: the swap hold has no captured cancel to replay, so the session is left to the game's unfocus release and the toggle is cleared.");
                 Clear();
                 return;
             }

@@ -891,7 +891,7 @@ internal static partial class TapToWork
         return true;
     }
 
-    // Called from Plugin.Update.
+    // Called from EasyKeyTool.Update.
     internal static void Tick()
     {
         // With the master switch off, nothing ticks and all state is left as it stands.
@@ -1184,7 +1184,7 @@ internal static partial class TapToWork
 
         // No captured cancel to replay: the session is left to the game.
         Plugin.Log.LogWarning("TapToWork: the swap hold has no captured cancel to replay, so the session is left " +
-            "to the game's unfocus release (the phase 11 state) and the toggle is cleared.");
+            "to the game's unfocus release and the toggle is cleared.");
         Clear();
     }
 
